@@ -16,7 +16,7 @@ namespace vduinowriter
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
         public const string TITLE = "V-duino Writer";
-        public const string ARDUIDE_IDE_PATH = "Arduino\\";
+        public const string ARDUINO_IDE_PATH = "Arduino\\";
         public const string ESPTOOL_EXE_FNAME = "esptool.exe";
 
         private string _binPath;
@@ -32,7 +32,7 @@ namespace vduinowriter
         private int _comport = 0;
 
         private const string INO_BIN_FILE_EXT = "INO.BINファイル(.ino.bin)|*.ino.bin";
-        private const string SPFFS_BIN_FILE_EXT = "SPIFFS.BINファイル(.spiffs.bin)|*.spiffs.bin";
+        private const string SPIFFS_BIN_FILE_EXT = "SPIFFS.BINファイル(.spiffs.bin)|*.spiffs.bin";
 
         [DllImport("COMList.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern System.IntPtr GetCOMListFromVID_PID(int VID, int PID);
@@ -444,7 +444,7 @@ namespace vduinowriter
             Microsoft.Win32.OpenFileDialog ofd = new Microsoft.Win32.OpenFileDialog();
             ofd.FilterIndex = 1;
 
-            ofd.Filter = SPFFS_BIN_FILE_EXT;
+            ofd.Filter = SPIFFS_BIN_FILE_EXT;
 
             
             // フォルダ名とファイル名の設定
